@@ -10,12 +10,11 @@ class MicroResultCommandHandler:ICommandHandler
 
     public void CommandCallback(string command, byte[] originalData, MessageSources messageSources)
     {
-        // The log text says MicroApply, but this handler processes the studentPublish result.
-        Log.Message("[VelsatecIM] Receive MicroApplyCommand: " + command);
+        Log.Message("[VelsatecIM] Receive MicroResultCommand: " + command);
         var result = JsonConvert.DeserializeObject<MicroResult>(command);
         if (result == null)
         {
-            Log.Error("[VelsatecIM] MicroApplyCommand Deserialize Error");
+            Log.Error("[VelsatecIM] MicroResultCommand Deserialize Error");
             return;
         }
 

@@ -1,5 +1,5 @@
-using Cvte.InstantMessaging;
-using Cvte.InstantMessaging.DataModel;
+using Sytazo.InstantMessaging;
+using Sytazo.InstantMessaging.DataModel;
 using HybridClass.Core.IM.General;
 using HybridClass.Models;
 using HybridClass.Models.EventArgs;
