@@ -11,8 +11,7 @@ public class ITRTCCloud
     private static ITRTCCloud? _shareInstance;
     private readonly Dictionary<TXMediaDeviceType, List<ITXDeviceInfo>> _devices;
     private int _audioCaptureVolume = 100;
-    private Timer? _micTest;
-    private Timer? _speakerTest;
+    private readonly Dictionary<TXMediaDeviceType, Timer> _deviceTests = new();
 
     private ITRTCCloud()
     {
@@ -143,7 +142,8 @@ public class ITRTCCloud
     /// </summary>
     internal void StartDeviceTest(TXMediaDeviceType type, uint interval)
     {
-        var timer = new Timer(_ =>
+        StopDeviceTest(type);
+        _deviceTests[type] = new Timer(_ =>
         {
             var volume = CurrentDevice(type).Volume;
             foreach (var callback in Callbacks.ToList())
@@ -152,14 +152,10 @@ public class ITRTCCloud
                 else callback.onTestSpeakerVolume(volume);
             }
         }, null, interval, interval);
-        StopDeviceTest(type);
-        if (type == TXMediaDeviceType.TXMediaDeviceTypeMic) _micTest = timer;
-        else _speakerTest = timer;
     }
 
     internal void StopDeviceTest(TXMediaDeviceType type)
     {
-        if (type == TXMediaDeviceType.TXMediaDeviceTypeMic) _micTest?.Dispose();
-        else _speakerTest?.Dispose();
+        if (_deviceTests.Remove(type, out var timer)) timer.Dispose();
     }
 }
