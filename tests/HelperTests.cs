@@ -31,10 +31,15 @@ public class HelperTests
     {
         for (var tries = 0; tries < 100; tries++)
         {
-            await using var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite);
-            stream.Seek(start, SeekOrigin.Begin);
-            var at = (await new StreamReader(stream).ReadToEndAsync()).IndexOf(text, from, StringComparison.Ordinal);
-            if (at >= 0) return at + text.Length;
+            // The helper's log folder is made by its first run.
+            if (File.Exists(path))
+            {
+                await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                stream.Seek(start, SeekOrigin.Begin);
+                var at = (await new StreamReader(stream).ReadToEndAsync()).IndexOf(text, from, StringComparison.Ordinal);
+                if (at >= 0) return at + text.Length;
+            }
+
             await Task.Delay(100);
         }
 

@@ -21,10 +21,18 @@ public class ImTests
         GlobalInformation.CommandOptions.UserToken = "token";
         ImServiceFactory.DestroyIMShareInstance();
         var im = ImServiceFactory.GetIMShareInstance(new ImInfo());
-        // Off the test's synchronization context, as a console caller runs it.
-        var result = await Task.Run(() => im.JoinRoomAsync("t1", $"{{\"SdkUrl\":\"{_host}\",\"AppId\":\"a\",\"RoomId\":\"{RoomId}\"}}"));
-        Assert.True(result.Success, result.Message);
+        await JoinRoomAsync(im);
         return im;
+    }
+
+    /// <summary>
+    /// On the test's synchronization context, as a window's caller runs it.
+    /// </summary>
+    private async Task JoinRoomAsync(IInstantMessaging im)
+    {
+        var result = await im.JoinRoomAsync("t1", $"{{\"SdkUrl\":\"{_host}\",\"AppId\":\"a\",\"RoomId\":\"{RoomId}\"}}")
+            .WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.True(result.Success, result.Message);
     }
 
     private async Task<ImService> ConnectAsync(string userId, bool join = true)
@@ -73,6 +81,8 @@ public class ImTests
     public async Task CommandsAndMessagesReachTheOtherSide()
     {
         using var im = await JoinAsync();
+        // Joining again while connected.
+        await JoinRoomAsync(im);
         using var student = await ConnectAsync("s1");
         var received = new List<string>();
         student.RoomCommandReceived += (_, e) => received.Add(e.Data);

@@ -73,15 +73,16 @@ internal
             });
             if (imServiceConnectResult)
             {
-                // Not awaited. After 5 seconds it resolves the wait with false unless the
-                // Connected callback has already set true; TrySetResult makes whichever comes
+                // Not awaited. After 5 seconds it resolves this attempt's wait with false unless
+                // the Connected callback has already set true; TrySetResult makes whichever comes
                 // second do nothing.
+                var waitConnectSource = _waitConnectSource;
                 Task.Run(async () =>
                 {
                     var timeoutThreshold = TimeSpan.FromSeconds(5);
                     await Task.Delay(timeoutThreshold);
                     // if timeout, set connect task false to stop waiting
-                    if (_waitConnectSource.TrySetResult(false))
+                    if (waitConnectSource.TrySetResult(false))
                     {
                         Log.Message($"[ImProvider] 建立链接超时; 阈值：{timeoutThreshold.TotalSeconds} 秒");
                     }
@@ -95,8 +96,10 @@ internal
         }
         else
         {
-            // Already connected: the wait completes at once with true.
+            // Already connected: the wait completes at once with true, and Connected is raised
+            // again so the owner joins its room.
             _waitConnectSource.TrySetResult(true);
+            Connected?.Invoke(this, EventArgs.Empty);
         }
 
         return await _waitConnectSource.Task;

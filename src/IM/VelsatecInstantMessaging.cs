@@ -121,14 +121,14 @@ internal class VelsatecInstantMessaging : IInstantMessaging
         // rather than returning a failed result.
         _roomId = Convert.ToUInt64(roomInfo.RoomId);
 
+        // 加入房间: the wait is made before connecting, as the Connected handler may run first.
+        _waitJoinRoomSource = new TaskCompletionSource<bool>();
+
         // 建立连接
         if (!await _velsatecImProvider.InitializeConnectAsync(roomInfo))
         {
             return new CommonResult(false, "IM 连接失败！");
         }
-
-        // 加入房间
-        _waitJoinRoomSource = new TaskCompletionSource<bool>();
 
         // Success needs both the connection within the provider's timeout and a join result from
         // the Connected handler or a false from Disconnected.

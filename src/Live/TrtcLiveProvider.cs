@@ -189,10 +189,10 @@ public class TrtcLiveProvider : LiveProviderBase
             var curDeviceType = TrtcParamsFactory.GetTXMediaDeviceType(deviceType);
             var collection = deviceManager.getDevicesList(curDeviceType);
             var count = collection.getCount();
-            // An empty list returns early without calling collection.release().
             if (count <= 0)
             {
                 Log.Message("获取设备信息，未找到的设备.");
+                collection.release();
                 return deviceCollection;
             }
 
@@ -216,6 +216,7 @@ public class TrtcLiveProvider : LiveProviderBase
             }
 
             collection.release();
+            currentDevice.release();
             Log.Message("获取设备信息，找到的设备：" + JsonConvert.SerializeObject(deviceCollection) + ".");
             return deviceCollection;
         });

@@ -79,20 +79,21 @@ internal class TrtcSubProcessManager
 
     private void ProcessOnExited(object? sender, System.EventArgs e)
     {
-        if (_process != null)
+        if (sender is Process process)
         {
-            _process.Exited -= ProcessOnExited;
-            // A nonzero exit code is logged as an error; either way _process is cleared so the
-            // next start launches a new process.
-            if (_process.ExitCode == 0)
+            process.Exited -= ProcessOnExited;
+            // A nonzero exit code is logged as an error; either way _process is cleared, unless a
+            // restart has already replaced it, so the next start launches a new process.
+            if (process.ExitCode == 0)
             {
-                Log.Message($"屏幕推流辅助进程已退出! {_process.ExitCode}");
+                Log.Message($"屏幕推流辅助进程已退出! {process.ExitCode}");
             }
             else
             {
-                Log.Error($"屏幕推流辅助进程异常退出! {_process.ExitCode}");
+                Log.Error($"屏幕推流辅助进程异常退出! {process.ExitCode}");
             }
-            _process = null;
+            Interlocked.CompareExchange(ref _process, null, process);
+            process.Dispose();
         }
     }
 

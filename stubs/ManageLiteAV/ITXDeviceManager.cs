@@ -92,4 +92,11 @@ public class ITXDeviceInfo
     public string getDeviceName() => Name;
 
     public string getDevicePID() => Pid;
+
+    /// <summary>
+    /// Nothing native is held by the stand-in, so there is nothing to release.
+    /// </summary>
+    public void release()
+    {
+    }
 }
