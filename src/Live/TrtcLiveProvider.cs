@@ -106,27 +106,27 @@ public class TrtcLiveProvider : LiveProviderBase
             }
 
             // 获取 SDK 进房参数
-            var paramsObject = TrtcParamsFactory.GetParams(teacherUid, startArgument);
+            var trtcParams = TrtcParamsFactory.GetParams(teacherUid, startArgument);
             // A null result means startArgument deserialized to null JSON; the exception faults
             // the returned task.
-            if (paramsObject == null)
+            if (trtcParams == null)
             {
-                throw new NullReferenceException(nameof(paramsObject));
+                throw new NullReferenceException(nameof(trtcParams));
             }
 
             // The rectangle is stored on the parameters before serialization so the helper process
             // receives it in its start argument.
-            paramsObject.CaptureRect = new Trtc.Models.CaptureRect(capture.Left, capture.Top, capture.Right, capture.Bottom);
-            GlobalInformation.RecorderId = paramsObject.RecorderId;
+            trtcParams.CaptureRect = new Trtc.Models.CaptureRect(capture.Left, capture.Top, capture.Right, capture.Bottom);
+            GlobalInformation.RecorderId = trtcParams.RecorderId;
             // 获取进房参数
-            var paramObject = TrtcParamsFactory.GetEnterRoomParams(paramsObject);
-            Log.Message($"[TRTC] 获取准备进房参数 : 应用 ID {paramObject.sdkAppId}，用户 ID {paramObject.userId}，房间号 {paramObject.strRoomId}，角色 {paramObject.role}");
+            var enterRoomParams = TrtcParamsFactory.GetEnterRoomParams(trtcParams);
+            Log.Message($"[TRTC] 获取准备进房参数 : 应用 ID {enterRoomParams.sdkAppId}，用户 ID {enterRoomParams.userId}，房间号 {enterRoomParams.strRoomId}，角色 {enterRoomParams.role}");
             // 进房
-            EnterRoom(LiveType.Live, ref paramObject);
+            EnterRoom(LiveType.Live, ref enterRoomParams);
             // 开始录屏并推流
-            StartPublishingScreenCapture( JsonConvert.SerializeObject(paramsObject));
+            StartPublishingScreenCapture( JsonConvert.SerializeObject(trtcParams));
             // 设置媒体质量参数
-            Monitor.StreamId = paramsObject.RecorderId; 
+            Monitor.StreamId = trtcParams.RecorderId; 
 
             Monitor.UpdateCaptureRect(capture);
         });
