@@ -28,7 +28,7 @@ internal class TrtcSubProcessManager
 
     #region Properties
 
-    private Process? _process = null;
+    private Process? _process;
 
     #endregion
 
@@ -49,8 +49,8 @@ internal class TrtcSubProcessManager
     /// <returns></returns>
     private static string GetSubProcessExe()
     {
-        var currentProcess = Assembly.GetExecutingAssembly().Location;
-        return Path.Combine(Path.GetDirectoryName(currentProcess)!, $"{SubProcessName}.exe");
+        var assemblyLocation = Assembly.GetExecutingAssembly().Location;
+        return Path.Combine(Path.GetDirectoryName(assemblyLocation)!, $"{SubProcessName}.exe");
     }
 
     public void StartSubProcess(string startArgument)
@@ -69,7 +69,7 @@ internal class TrtcSubProcessManager
             UseShellExecute = false,
             CreateNoWindow = true
         };
-        startInfo.ArgumentList.Add(argPath ?? "");
+        startInfo.ArgumentList.Add(argPath);
         _process = new Process { StartInfo = startInfo };
         // Needed, or Exited would never fire and _process would never be cleared.
         _process.EnableRaisingEvents = true;
