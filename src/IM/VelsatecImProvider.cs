@@ -6,15 +6,13 @@ using HybridClass.Models.Utils;
 namespace HybridClass.Core.IM;
 
 /// <summary>
+/// IM 服务
+/// </summary>
+/// <remarks>
 /// Wraps one ImService for its whole lifetime. Each connect attempt gets a new completion source,
 /// and the service's Connected and Disconnected are re-raised to the owner.
-/// </summary>
-internal
-
-    /// <summary>
-    /// IM 服务
-    /// </summary>
-    class VelsatecImProvider : IDisposable
+/// </remarks>
+internal class VelsatecImProvider : IDisposable
 {
     private readonly IImService _imService = new ImService();
 
