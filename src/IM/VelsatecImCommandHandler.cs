@@ -62,15 +62,15 @@ internal class VelsatecImCommandHandler : IDisposable
             // Messages are dropped silently when they are blank, unparsable as an envelope, have
             // no action, have no handler, or have empty content.
             if (string.IsNullOrWhiteSpace(data)) return;
-            var csObject = JsonConvert.DeserializeObject<ImMessageFormat>(data);
-            if (csObject == null) return;
-            if (csObject.Action is not { } action || string.IsNullOrWhiteSpace(action)) return;
+            var messageFormat = JsonConvert.DeserializeObject<ImMessageFormat>(data);
+            if (messageFormat == null) return;
+            if (messageFormat.Action is not { } action || string.IsNullOrWhiteSpace(action)) return;
 
             _commandHandlers.TryGetValue(action, out var handler);
-            if (handler == null || string.IsNullOrWhiteSpace(csObject.Content?.ToString())) return;
+            if (handler == null || string.IsNullOrWhiteSpace(messageFormat.Content?.ToString())) return;
             // Only the Content part is passed as JSON text; each handler deserializes its own
             // model from it.
-            handler.CommandCallback(csObject.Content.ToString(), originalData, messageSources);
+            handler.CommandCallback(messageFormat.Content.ToString(), originalData, messageSources);
         }
         catch (Exception exception)
         {
