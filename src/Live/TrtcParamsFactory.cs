@@ -51,7 +51,7 @@ internal static class TrtcParamsFactory
             _ => TRTCRoleType.TRTCRoleAnchor
         };
 
-        var param = new TRTCParams
+        return new TRTCParams
         {
             sdkAppId = trtcParams.SdkAppId,
             streamId = isUseStreamId ? trtcParams.StreamId : null,
@@ -61,7 +61,6 @@ internal static class TrtcParamsFactory
             strRoomId = trtcParams.RoomId,
             role = role
         };
-        return param;
     }
 
     public static TXMediaDeviceType GetTXMediaDeviceType(HybridClass.Models.MediaDeviceType deviceType)
