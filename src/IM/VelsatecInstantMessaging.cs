@@ -134,7 +134,7 @@ internal class VelsatecInstantMessaging : IInstantMessaging
         // the Connected handler or a false from Disconnected.
         if (!await _waitJoinRoomSource.Task)
         {
-            return new CommonResult(false, "加入 IM 房间 " + roomInfo?.RoomId + " 失败!");
+            return new CommonResult(false, "加入 IM 房间 " + roomInfo.RoomId + " 失败!");
         }
 
         return new CommonResult(true, null);
